@@ -1,0 +1,9 @@
+using Spring.Json;
+
+namespace BeldeVio.Social.Huawei.Api
+{
+    public interface IUserProfile
+    {
+        JsonObject GetUserInfo();
+    }
+}

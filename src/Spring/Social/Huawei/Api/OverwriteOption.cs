@@ -1,0 +1,8 @@
+namespace Spring.Social.Huawei.Api
+{
+    public enum OverwriteOption
+    {
+        Overwrite = 0,
+        Rename = 1,
+    }
+}
