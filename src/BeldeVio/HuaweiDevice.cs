@@ -1,10 +1,10 @@
 using Spring.Json;
-using Ralbezo.DeviceUtility;
+using Syble.DeviceUtility;
 using System;
 using System.Collections.Generic;
 using System.Net;
-using ZwRalbezoCore.File;
-using ZwRalbezoCore.Device;
+using ZwSybleCore.File;
+using ZwSybleCore.Device;
 using System.Threading;
 using System.IO;
 using System.Linq;
@@ -17,7 +17,7 @@ namespace BeldeVio
     public class HuaweiDevice : CommonDevice
     {
         private string m_cursor = null;
-        public RalbezoDeviceConfiger.DeviceConfigContract m_proxy = null;
+        public SybleDeviceConfiger.DeviceConfigContract m_proxy = null;
         private CancellationToken Token { get { return (this.CancellerObject as CancellationTokenSource).Token; } }
 
         #region Construction
@@ -242,7 +242,7 @@ namespace BeldeVio
                                 rootNode.RemoveSubNode(sitem.Name);
                                 if (sitem.IsFile)
                                 {
-                                    this.EventQueue.RecordEventFileDelete((sitem as ZwRalbezoCore.File.FileNode).FileObject);
+                                    this.EventQueue.RecordEventFileDelete((sitem as ZwSybleCore.File.FileNode).FileObject);
                                 }
                                 else
                                 {
@@ -310,7 +310,7 @@ namespace BeldeVio
 
                 InitAbsoluteTree();
                 
-                m_proxy = new RalbezoDeviceConfiger.DeviceConfigContract(_appTokenPath, _userTokenPath);
+                m_proxy = new SybleDeviceConfiger.DeviceConfigContract(_appTokenPath, _userTokenPath);
                 if (!m_proxy.LoginHuaweiQuietly())
                 {
                     return false;

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-using BelviVanCore;
-using BelviVanCore.File;
-using BelviVanCore.SybleException;
+using ZwSybleCore;
+using ZwSybleCore.File;
+using ZwSybleCore.SybleException;
 
 using Spring.Http;
 using Spring.Json;
@@ -22,7 +22,7 @@ namespace BeldeVio
 	/// </summary>
 	public class HuaweiFile : CommonFile
 	{
-		public HuaweiFile(BelviVanCore.Device.IStorageDevice dev, string fileName, string filePath) : base(dev, fileName, filePath)
+		public HuaweiFile(ZwSybleCore.Device.IStorageDevice dev, string fileName, string filePath) : base(dev, fileName, filePath)
 		{
 			Data = new JsonObject();
 		}

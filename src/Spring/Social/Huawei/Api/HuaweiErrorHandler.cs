@@ -3,7 +3,7 @@ using Spring.Http.Client;
 using System;
 using System.Net;
 using Spring.Rest.Client.Support;
-using Ralbezo.DeviceUtility;
+using Syble.DeviceUtility;
 
 namespace Spring.Social.Huawei.Api {
     /// <summary>

@@ -20,6 +20,17 @@ namespace Spring.Social.Huawei.Api
     }
 
     /// <summary>
+    /// Gives a parsed JSON value as the JsonObject it is.
+    /// </summary>
+    public class JsonObjectDeserializer : IJsonDeserializer
+    {
+        public object Deserialize(JsonValue value, JsonMapper mapper)
+        {
+            return value as JsonObject;
+        }
+    }
+
+    /// <summary>
     /// One page of change results: the cursor to continue from, its entries, and whether more pages
     /// follow or a reset is needed.
     /// </summary>

@@ -236,25 +236,57 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			{
 				return string.Empty;
 			}
+			JsonObject jsonBody = new JsonObject();
+			jsonBody.AddValue(HuaweiUtility.s_sUploadFilename, new JsonValue(filename));
+			return openUploadSession(id, HttpMethod.PUT, jsonBody, length, null, cancelToken);
+		}
+
+		/// <summary>
+		/// With Overwrite, replaces the file of this name in the parent folder where there is one;
+		/// otherwise opens a resumable upload of a new file, returning its Location URL.
+		/// </summary>
+		private string getUploadUrl(string filename, long length, string parentId, Spring.Social.Huawei.Api.OverwriteOption overwrite, CancellationToken cancelToken)
+		{
+			if (overwrite == Spring.Social.Huawei.Api.OverwriteOption.Overwrite)
+			{
+				string overwriteUrl = getOverwriteUrl(filename, length, parentId, cancelToken);
+				if (!string.IsNullOrEmpty(overwriteUrl))
+				{
+					return overwriteUrl;
+				}
+			}
+			JsonObject jsonBody = new JsonObject();
+			jsonBody.AddValue(HuaweiUtility.s_sFileName, new JsonValue(filename));
+			jsonBody.AddValue(HuaweiUtility.s_sParentFolder, new JsonArray(new JsonValue(parentId)));
+			string autoRename = overwrite == Spring.Social.Huawei.Api.OverwriteOption.Rename ? HuaweiUtility.s_sTrue : HuaweiUtility.s_sFalse;
+			return openUploadSession(null, HttpMethod.POST, jsonBody, length, autoRename, cancelToken);
+		}
+
+		/// <summary>
+		/// Asks the upload base, at path, for a resumable upload session and returns its Location
+		/// URL; autoRename is sent only when it is given.
+		/// </summary>
+		private string openUploadSession(string path, HttpMethod method, JsonObject jsonBody, long length, string autoRename, CancellationToken cancelToken)
+		{
 			HttpHeaders requestHeader = new HttpHeaders();
 			requestHeader.Add(HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken);
 			requestHeader.Add(HuaweiUtility.s_sPreUploadLen, length.ToString());
-
-			JsonObject jsonBody = new JsonObject();
-			jsonBody.AddValue(HuaweiUtility.s_sUploadFilename, new JsonValue(filename));
 			HttpEntity requestEntity = new HttpEntity(jsonBody, requestHeader);
 			s_operationType = OperationType.Upload;
 
 			NameValueCollection parameters = new NameValueCollection();
 			parameters.Add(HuaweiUtility.s_sFields, "*");
 			parameters.Add(HuaweiUtility.s_sUploadType, HuaweiUtility.s_sUploadTypeResume);
-			var url = BuildUri(id, parameters, s_operationType);
-			var responseEntity = HuaweiExchange<JsonObject>(url, HttpMethod.PUT, requestEntity,  cancelToken);
+			if (autoRename != null)
+			{
+				parameters.Add(HuaweiUtility.s_sAutoRename, autoRename);
+			}
+			var url = BuildUri(path, parameters, s_operationType);
+			var responseEntity = HuaweiExchange<JsonObject>(url, method, requestEntity,  cancelToken);
 			var locationInfo = responseEntity.Headers.GetSingleValue(HuaweiUtility.s_sUploadLocation);
 			return locationInfo;
 		}
 
-	
 
 		/// <summary>
 		/// Sends the file stream in chunks to a resumable upload session, returning the file
