@@ -13,6 +13,13 @@ namespace BeldeVio
 		/// </summary>
 		public static readonly long s_UploadChunkSize = 10 * 1024 * 1024;
 
+		/// <summary>
+		/// Hosts of the sign-in and drive services, read once from the environment variables
+		/// HUAWEI_OAUTH_HOST and HUAWEI_DRIVE_HOST.
+		/// </summary>
+		public static readonly string s_sOAuthHost = Environment.GetEnvironmentVariable("HUAWEI_OAUTH_HOST") ?? "https://oauth-login.cloud.huawei.com";
+		public static readonly string s_sDriveHost = Environment.GetEnvironmentVariable("HUAWEI_DRIVE_HOST") ?? "https://driveapis.cloud.huawei.com.cn";
+
 		public static readonly string s_sAppRoot = "/apps/ZALDELIX";
 		public static readonly char s_cPathSeperator = '/';
 		public static readonly string s_sPathSeperator = "/";

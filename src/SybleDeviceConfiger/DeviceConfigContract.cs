@@ -40,7 +40,7 @@ namespace SybleDeviceConfiger
         static string s_clientSecret = "YOUR_CLIENT_SECRET";
         static string s_scope = "openid profile https://www.huawei.com/auth/drive";
         static string s_driveScope = "https://www.huawei.com/auth/drive";
-        static string s_AuthUrlBase = "https://oauth-login.cloud.huawei.com/oauth2/v3/authorize";
+        static string s_AuthUrlBase = BeldeVio.HuaweiUtility.s_sOAuthHost + "/oauth2/v3/authorize";
         static string s_accessFormTitle = "Huawei Cloud";
 
         internal static string sDriverGUID = "{5A2973F4-2405-41C2-8145-2672C3557CB3}";

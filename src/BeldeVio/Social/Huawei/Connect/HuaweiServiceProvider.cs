@@ -12,8 +12,8 @@ namespace BeldeVio.Social.Huawei.Connect
 	public class HuaweiServiceProvider : AbstractOAuth2ServiceProvider<IHuawei>
 	{
 		public HuaweiServiceProvider(string clientId, string clientSecret, IRefreshTokenHandler handler)
-			: base(new OAuth2Template(clientId, clientSecret, "https://oauth-login.cloud.huawei.com/oauth2/v3/authorize",
-													"https://oauth-login.cloud.huawei.com/oauth2/v3/token", true))
+			: base(new OAuth2Template(clientId, clientSecret, HuaweiUtility.s_sOAuthHost + "/oauth2/v3/authorize",
+													HuaweiUtility.s_sOAuthHost + "/oauth2/v3/token", true))
 		{
 			_handler = handler;
 			Api = null;

@@ -525,10 +525,10 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 		/// </summary>
 		private OperationType s_operationType;
 
-		private static readonly string c_strnormalUriBase = "https://driveapis.cloud.huawei.com.cn/drive/v1/files";
-		private static readonly string c_struploadUriBase = "https://driveapis.cloud.huawei.com.cn/upload/drive/v1/files";
-		private static readonly string c_straboutUriBase = "https://driveapis.cloud.huawei.com.cn/drive/v1/about";
-		private static readonly string c_strchangesUriBase = "https://driveapis.cloud.huawei.com.cn/drive/v1/changes";
+		private static readonly string c_strnormalUriBase = HuaweiUtility.s_sDriveHost + "/drive/v1/files";
+		private static readonly string c_struploadUriBase = HuaweiUtility.s_sDriveHost + "/upload/drive/v1/files";
+		private static readonly string c_straboutUriBase = HuaweiUtility.s_sDriveHost + "/drive/v1/about";
+		private static readonly string c_strchangesUriBase = HuaweiUtility.s_sDriveHost + "/drive/v1/changes";
 
 		private static readonly Uri c_normalUriBase = new Uri(c_strnormalUriBase);
 		private static readonly Uri c_uploadUriBase = new Uri(c_struploadUriBase);
