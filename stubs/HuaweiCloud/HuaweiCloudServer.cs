@@ -146,7 +146,7 @@ namespace HuaweiCloud
                     path = prefix + "/{id}";
                 }
             }
-            JsonObject json = body.Length > 0 ? JsonNode.Parse(body) as JsonObject : null;
+            Func<JsonObject> json = () => (JsonObject)JsonNode.Parse(body);
             switch (request.HttpMethod + " " + path)
             {
                 case "GET /drive/v1/about":
@@ -158,7 +158,7 @@ namespace HuaweiCloud
                 case "GET " + Files:
                     return List(query);
                 case "POST " + Files:
-                    return CreateFolder(json);
+                    return CreateFolder(json());
                 case "GET " + Files + "/{id}":
                     if (query["form"] == "content")
                     {
@@ -169,28 +169,29 @@ namespace HuaweiCloud
                     Delete(item);
                     return new Reply(204);
                 case "PATCH " + Files + "/{id}":
-                    return Patch(item, json);
+                    return Patch(item, json());
                 case "GET /drive/v1/changes/getStartCursor":
                     return Reply.Json(200, new JsonObject { ["startCursor"] = m_changes.Count.ToString() });
                 case "GET /drive/v1/changes":
                     return Changes(query);
                 case "POST " + Uploads:
+                    JsonObject upload = json();
                     return OpenUpload(new Upload
                     {
-                        FileName = (string)json["fileName"],
-                        ParentId = (string)json["parentFolder"][0],
-                        MimeType = (string)json["mimeType"] ?? "application/octet-stream",
+                        FileName = (string)upload["fileName"],
+                        ParentId = (string)upload["parentFolder"][0],
+                        MimeType = (string)upload["mimeType"] ?? "application/octet-stream",
                         AutoRename = query["autoRename"] == "true",
                     });
                 case "PUT " + Uploads + "/{id}":
                     return OpenUpload(new Upload { Target = item });
                 case "PUT " + Uploads:
-                    Upload upload;
-                    if (!m_uploads.TryGetValue(query["uploadId"] ?? string.Empty, out upload))
+                    Upload session;
+                    if (!m_uploads.TryGetValue(query["uploadId"] ?? string.Empty, out session))
                     {
                         return Error(404, "no_upload_session");
                     }
-                    return Receive(query["uploadId"], upload, request.Headers["Content-Range"], body);
+                    return Receive(query["uploadId"], session, request.Headers["Content-Range"], body);
             }
             return Error(404, "not_found");
         }
