@@ -73,6 +73,35 @@ namespace SybleDevice.Tests
         }
 
         [Fact]
+        public void ScanAndPulseReadEveryPage()
+        {
+            ConfigSection section = Cloud.DeviceSection(null, true);
+            HuaweiDevice other = Cloud.Connect(section, new List<string>());
+            Cloud.Server.PageSize = 2;
+            try
+            {
+                for (int n = 0; n < 3; n++)
+                {
+                    Cloud.Put(other, "a" + n + ".txt", Cloud.Bytes("a"));
+                }
+                HuaweiDevice device = Cloud.Connect(section, m_events);
+                device.Pulse();
+                Assert.Equal(3, m_events.Count);
+                m_events.Clear();
+                for (int n = 0; n < 3; n++)
+                {
+                    Cloud.Put(other, "b" + n + ".txt", Cloud.Bytes("b"));
+                }
+                device.Pulse();
+                Assert.Equal(new[] { "FileCreate b0.txt", "FileCreate b1.txt", "FileCreate b2.txt" }, m_events.OrderBy(e => e));
+            }
+            finally
+            {
+                Cloud.Server.PageSize = 100;
+            }
+        }
+
+        [Fact]
         public void UploadMakesTheFolderAndWritingAgainReplacesTheContent()
         {
             ConfigSection section = Cloud.DeviceSection(null, true);
@@ -143,6 +172,12 @@ namespace SybleDevice.Tests
             device.DeleteFile("sub/f.txt");
             Assert.Null(device.TreeFindFile("sub/f.txt"));
             Assert.Equal(HttpStatusCode.NotFound, Cloud.Drive(section, "GET", "/drive/v1/files/" + fileId, null));
+
+            Cloud.Put(device, "sub/gone.txt", Cloud.Bytes("g"));
+            device = Cloud.Connect(section, m_events);
+            Assert.Equal(HttpStatusCode.NoContent, Cloud.Drive(section, "DELETE", "/drive/v1/files/" + Cloud.Id(device, "sub/gone.txt"), null));
+            device.DeleteFile("sub/gone.txt");
+            Assert.Null(device.TreeFindFile("sub/gone.txt"));
 
             string subId = ((JsonObject)device.Tree.FindDirectory("sub").DirectoryObject).GetValue<string>("id");
             device.DeleteDirectory("sub");

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using SybleDeviceConfiger;
 using Syble.DeviceUtility;
 using Xunit;
@@ -51,6 +52,9 @@ namespace SybleDevice.Tests
             DeviceConfigContract later = new DeviceConfigContract();
             Assert.False(later.IsAuthorizationRequired(new DeviceConfigService(section)));
             Assert.True(later.IsAuthorized);
+
+            System.IO.File.WriteAllLines(section.GetValue("appTokenFilePath"), new[] { "stale", "unknown-refresh-token" });
+            Assert.True(new DeviceConfigContract().IsAuthorizationRequired(new DeviceConfigService(section)));
         }
 
         [Fact]
@@ -66,12 +70,12 @@ namespace SybleDevice.Tests
         }
 
         [Fact]
-        public void TokenRefreshWritesANewAccessToken()
+        public async Task TokenRefreshWritesANewAccessToken()
         {
             ConfigSection section = Cloud.NewSection();
             DeviceConfigContract contract = Cloud.SignIn(section);
             string[] before = Cloud.Tokens(section, "appTokenFilePath");
-            contract.OnTokenExpired().Wait();
+            await contract.OnTokenExpired();
             string[] after = Cloud.Tokens(section, "appTokenFilePath");
             Assert.NotEqual(before[0], after[0]);
             Assert.Equal(before[1], after[1]);
