@@ -43,7 +43,7 @@ namespace SyncHost
             Directory.CreateDirectory(dir);
             section.SetValue("appTokenFilePath", Path.GetFullPath(Path.Combine(dir, "app.token")));
             section.SetValue("userTokenFilePath", Path.GetFullPath(Path.Combine(dir, "user.token")));
-            string[] rest = args[Math.Min(i, args.Length)..];
+            string[] rest = args[i..];
             if (rest.Length == 0)
             {
                 Console.Error.WriteLine(Usage);

@@ -17,9 +17,9 @@ using System.Web;
 
 namespace HuaweiCloud
 {
-    public class HuaweiCloudServer : IDisposable
+    public class HuaweiCloudServer
     {
-        public const string FolderType = "application/vnd.huawei-apps.folder";
+        private const string FolderType = "application/vnd.huawei-apps.folder";
         private const string Files = "/drive/v1/files";
         private const string Uploads = "/upload/drive/v1/files";
 
@@ -62,11 +62,6 @@ namespace HuaweiCloud
         public long Capacity { get; set; }
         /// <summary>How many entries a page of files or changes holds.</summary>
         public int PageSize { get; set; }
-
-        public void Dispose()
-        {
-            m_listener.Close();
-        }
 
         private async Task Serve()
         {

@@ -149,8 +149,6 @@ namespace Spring.Http.Client
     {
         HttpStatusCode StatusCode { get; }
         string StatusDescription { get; }
-        Spring.Http.HttpHeaders Headers { get; }
-        byte[] Body { get; }
     }
 
     /// <summary>Runs on each request a template sends, after the caller's headers are set.</summary>

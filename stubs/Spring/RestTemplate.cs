@@ -128,10 +128,7 @@ namespace Spring.Rest.Client
             : base(string.Format("{0} request for '{1}' failed with status code {2}, description '{3}'",
                 requestMethod, requestUri, (int)response.StatusCode, response.StatusDescription))
         {
-            StatusCode = response.StatusCode;
         }
-
-        public HttpStatusCode StatusCode { get; private set; }
     }
 }
 

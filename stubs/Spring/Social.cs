@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using Spring.Http.Client;
 using Spring.Http.Converters;
@@ -135,11 +134,6 @@ namespace Spring.Social.OAuth2
             {
                 form.Add("client_id", m_clientId);
                 form.Add("client_secret", m_clientSecret);
-            }
-            else
-            {
-                string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(m_clientId + ":" + m_clientSecret));
-                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", credentials);
             }
             if (additionalParameters != null)
             {

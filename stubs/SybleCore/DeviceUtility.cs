@@ -143,13 +143,11 @@ namespace ZwSybleConfiger
 
     public class ConfigItem
     {
-        public ConfigItem(string name, string value)
+        public ConfigItem(string value)
         {
-            Name = name;
             Value = value;
         }
 
-        public string Name { get; private set; }
         public string Value { get; private set; }
     }
 
@@ -188,7 +186,7 @@ namespace ZwSybleConfiger
         private ConfigItem GetItem(string name)
         {
             string value = m_section.GetValue(name);
-            return value == null ? null : new ConfigItem(name, value);
+            return value == null ? null : new ConfigItem(value);
         }
     }
 }

@@ -14,9 +14,7 @@ namespace ZwSybleCore.File
         /// <summary>The folder of the file, relative to the device's folder.</summary>
         string Path { get; }
         string RelativePathWithName { get; }
-        bool Exists { get; }
-        DateTime LastModify { get; set; }
-        DateTime Creation { get; }
+        DateTime LastModify { get; }
         long Size { get; }
         Stream OpenForRead();
         Stream OpenForWrite();

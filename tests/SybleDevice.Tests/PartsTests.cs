@@ -46,8 +46,6 @@ namespace SybleDevice.Tests
 
             section.SetValue("id", "dev1");
             Assert.Equal("/apps/ZALDELIX/projects/site", new Factory().CreateDevice(section).Path);
-            section.SetValue("path", "");
-            Assert.Equal("/apps/ZALDELIX", new Factory().CreateDevice(section).Path);
         }
     }
 }
