@@ -163,9 +163,9 @@ namespace BeldeVio
 
                 changes = m_proxy.Api.FilesOperations.DeltaAsync(curcursor, Token);
 
-                // Only the first page's new start cursor is kept, so the next sync begins where
-                // this one began its listing.
-                if ((curcursor == m_cursor)&&changes.ContainsName(HuaweiUtility.s_sNewStartCursor))
+                // The new start cursor comes with the last page, so the next sync begins after
+                // every change read here.
+                if (changes.ContainsName(HuaweiUtility.s_sNewStartCursor))
                 {
                         m_cursor = changes.GetValue<string>(HuaweiUtility.s_sNewStartCursor);
                 }
@@ -461,8 +461,7 @@ namespace BeldeVio
 
         /// <summary>
         /// Returns the first child folder with an exact name match, scanning every page; if none is
-        /// found it creates the folder. A listing error stops the scan and falls through to
-        /// creating, which may add a duplicate.
+        /// found it creates the folder. A listing error is thrown to the caller.
         /// </summary>
         public JsonObject OpenOrInsertDirectory(string parentId, string name)
         {
@@ -499,7 +498,7 @@ namespace BeldeVio
                 }
                 catch (Exception e)
                 {
-                    strPageToken = null;
+                    throw;
                 }
             } while (!string.IsNullOrEmpty(strPageToken));
 
@@ -777,6 +776,7 @@ namespace BeldeVio
                 DirectoryNode node = new DirectoryNode(newParNode, currentNode.Name);
                 node.DirectoryObject = obj;
                 newParNode.AddSubNode(node);
+                this.EventQueue.RecordEventDirCreate(this.GetNodePath(node));
                 foreach (FileSystemNode item in (currentNode as DirectoryNode).GetSubNodes())
                 {
                     ScanMove(item, node);

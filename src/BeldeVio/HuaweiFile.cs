@@ -170,7 +170,7 @@ namespace BeldeVio
 
 		/// <summary>
 		/// Prefers the parent id from the metadata and falls back to looking up the directory in
-		/// the drive tree; any failure yields null.
+		/// the drive tree; a failure is thrown to the caller.
 		/// </summary>
 		private string GetParentId()
 		{
@@ -184,9 +184,8 @@ namespace BeldeVio
 			}
 			catch (Exception)
 			{
-
+				throw;
 			}
-			return null;
 		}
 
 		/// <summary>
@@ -255,8 +254,7 @@ namespace BeldeVio
 				}
 				else if (DataItems.ContainsName("size"))
 				{
-					// The size is read as an int, so values above about 2 GB do not fit this read.
-					size = DataItems.GetValue<int>("size");
+					size = DataItems.GetValue<long>("size");
 				}
 				return size;
 			}

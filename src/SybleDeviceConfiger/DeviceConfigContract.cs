@@ -22,6 +22,7 @@ namespace SybleDeviceConfiger
         private AuthorizeTokenFile m_TokenHost;
         private AuthorizeTokenFile m_TokenClient;
         private Timer m_tokenTimer;
+        private readonly object m_grantLock = new object();
         public ErrorCode LastErrorCode = ErrorCode.NONE; //记录最近一次失败的操作的错误码
         public Int32 GetLastErrorCode()
         {
@@ -157,10 +158,13 @@ namespace SybleDeviceConfiger
             get { return accesGrant; }
             set
             {
-                m_TokenHost.TokenValue = value.AccessToken;
-                m_TokenHost.TokenSecret = value.RefreshToken;
-                m_TokenHost.WriteTokenFile();
-                accesGrant = value;
+                lock (m_grantLock)
+                {
+                    m_TokenHost.TokenValue = value.AccessToken;
+                    m_TokenHost.TokenSecret = value.RefreshToken;
+                    m_TokenHost.WriteTokenFile();
+                    accesGrant = value;
+                }
             }
         }
 
@@ -280,6 +284,7 @@ namespace SybleDeviceConfiger
                 TimeSpan deltaTime = AccessGrantInfo.ExpireTime.Value - DateTime.UtcNow;
                 deltaTime -= TimeSpan.FromSeconds(100); //提前更新
 
+                m_tokenTimer?.Dispose();
                 m_tokenTimer = new Timer((o) =>
                 {
                     try
@@ -372,16 +377,19 @@ namespace SybleDeviceConfiger
 
         public void Logoff()
         {
-            if (!m_TokenHost.HasToken || !m_TokenClient.HasToken || !IsAuthorized)
+            if (!IsAuthorized || !m_TokenHost.HasToken || !m_TokenClient.HasToken)
                 return;
             m_TokenHost = null;
             m_TokenClient = null;
+            m_tokenTimer?.Dispose();
+            bNeedReAuthorization = true;
         }
 
         public void ForceLogoff()
         {
             //华为云是无退出的认证方式，但是至少我们需要重新获取外部认证才能重新建立连接
             AccessGrantInfo = dummyGrant;
+            m_tokenTimer?.Dispose();
             bNeedReAuthorization = true;
         }
 

@@ -62,6 +62,8 @@ namespace HuaweiCloud
         public long Capacity { get; set; }
         /// <summary>How many entries a page of files or changes holds.</summary>
         public int PageSize { get; set; }
+        /// <summary>How many of the next folder listings answer 503, as a drive briefly out of service.</summary>
+        public int FailListings { get; set; }
 
         private async Task Serve()
         {
@@ -241,6 +243,11 @@ namespace HuaweiCloud
             if (!match.Success)
             {
                 return Error(400, "invalid_query");
+            }
+            if (FailListings > 0)
+            {
+                FailListings--;
+                return Error(503, "unavailable");
             }
             List<JsonNode> children = m_items.Values.Where(i => i.ParentId == match.Groups[1].Value && !i.Recycled)
                 .Select(i => (JsonNode)i.Entry()).ToList();

@@ -24,6 +24,8 @@ namespace SybleDevice.Tests
             Cloud.Put(writer, "b.txt", Cloud.Bytes("b"));
 
             section.SetValue("exts", "dwg");
+            Cloud.Server.FailListings = 1;
+            Assert.False(new Factory().CreateDevice(section).Connect());
             HuaweiDevice device = Cloud.Connect(section, m_events);
             JsonObject folder = (JsonObject)device.Tree.FindDirectory(null).DirectoryObject;
             Assert.Equal(((JsonObject)writer.Tree.FindDirectory(null).DirectoryObject).GetValue<string>("id"), folder.GetValue<string>("id"));
@@ -94,6 +96,11 @@ namespace SybleDevice.Tests
                 }
                 device.Pulse();
                 Assert.Equal(new[] { "FileCreate b0.txt", "FileCreate b1.txt", "FileCreate b2.txt" }, m_events.OrderBy(e => e));
+                m_events.Clear();
+                Cloud.Drive(section, "PATCH", "/drive/v1/files/" + Cloud.Id(device, "b0.txt"), "{\"fileName\":\"c.txt\"}");
+                device.Pulse();
+                device.Pulse();
+                Assert.Equal(new[] { "FileDelete b0.txt", "FileModify c.txt" }, m_events.OrderBy(e => e));
             }
             finally
             {
@@ -106,9 +113,17 @@ namespace SybleDevice.Tests
         {
             ConfigSection section = Cloud.DeviceSection(null, true);
             HuaweiDevice device = Cloud.Connect(section, m_events);
-            HuaweiFile first = (HuaweiFile)Cloud.Put(device, "docs/a.txt", Cloud.Bytes("one"));
-            HuaweiFile second = (HuaweiFile)Cloud.Put(device, "docs/a.txt", Cloud.Bytes("two!"));
-            Assert.Equal(first.Data.GetValue<string>("id"), second.Data.GetValue<string>("id"));
+            string[] paths = { "docs/a.txt", "docs/b.txt" };
+            string[] first = paths.Select(p => ((HuaweiFile)Cloud.Put(device, p, Cloud.Bytes("one"))).Data.GetValue<string>("id")).ToArray();
+            Cloud.Server.PageSize = 1;
+            try
+            {
+                Assert.Equal(first, paths.Select(p => ((HuaweiFile)Cloud.Put(device, p, Cloud.Bytes("two!"))).Data.GetValue<string>("id")));
+            }
+            finally
+            {
+                Cloud.Server.PageSize = 100;
+            }
 
             HuaweiDevice reader = Cloud.Connect(section, new List<string>());
             Assert.Equal("two!", System.Text.Encoding.UTF8.GetString(Cloud.Get(reader, "docs/a.txt")));
@@ -154,6 +169,8 @@ namespace SybleDevice.Tests
             Assert.Equal(5, file.Size);
             Assert.InRange(file.LastModify, DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(1));
             Assert.Equal("hello", System.Text.Encoding.UTF8.GetString(Cloud.Get(device, "d.txt")));
+            ((HuaweiFile)file).Data.AddValue("size", JsonValue.Parse("3000000000"));
+            Assert.Equal(3000000000L, file.Size);
         }
 
         [Fact]

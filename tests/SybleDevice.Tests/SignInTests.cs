@@ -92,6 +92,11 @@ namespace SybleDevice.Tests
             contract.ForceLogoff();
             Assert.False(contract.IsAuthorized);
             Assert.True(new DeviceConfigContract().IsAuthorizationRequired(new DeviceConfigService(section)));
+
+            DeviceConfigContract signedIn = Cloud.SignIn(Cloud.NewSection());
+            signedIn.Logoff();
+            Assert.False(signedIn.IsAuthorized);
+            signedIn.Logoff();
         }
     }
 }

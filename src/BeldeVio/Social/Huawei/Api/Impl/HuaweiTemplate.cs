@@ -211,27 +211,33 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 		}
 
 		/// <summary>
-		/// Looks for a file of this name in the parent folder and, if found, opens a resumable
-		/// overwrite session, returning its Location URL; otherwise returns an empty string.
+		/// Looks for a file of this name in the parent folder, page by page, and, if found, opens a
+		/// resumable overwrite session, returning its Location URL; otherwise returns an empty string.
 		/// </summary>
 		private string getOverwriteUrl(string filename, long length, string parentId, CancellationToken cancelToken)
 		{
-
-			List<JsonValue> fileList = ListAsync(parentId, null, cancelToken).GetValue<List<JsonValue>>(HuaweiUtility.s_sFiles);
-			if (fileList == null || fileList.Count == 0)
-			{
-				return string.Empty;
-			}
 			// The id starts as a lone separator, so still equalling the separator means no match.
 			string id = HuaweiUtility.s_sPathSeperator;
-			foreach (var file in fileList)
+			string pageCursor = null;
+			do
 			{
-				if (file.GetValue<string>(HuaweiUtility.s_sFileName) == filename)
+				JsonObject response = ListAsync(parentId, pageCursor, cancelToken);
+				List<JsonValue> fileList = response.GetValue<List<JsonValue>>(HuaweiUtility.s_sFiles);
+				if (fileList == null || fileList.Count == 0)
 				{
-					id += file.GetValue<string>(HuaweiUtility.s_sId);
-					break;
+					return string.Empty;
 				}
+				foreach (var file in fileList)
+				{
+					if (file.GetValue<string>(HuaweiUtility.s_sFileName) == filename)
+					{
+						id += file.GetValue<string>(HuaweiUtility.s_sId);
+						break;
+					}
+				}
+				pageCursor = response.ContainsName(HuaweiUtility.s_sNextCursor) ? response.GetValue<string>(HuaweiUtility.s_sNextCursor) : null;
 			}
+			while (id == HuaweiUtility.s_sPathSeperator && !string.IsNullOrEmpty(pageCursor));
 			if (id == HuaweiUtility.s_sPathSeperator)
 			{
 				return string.Empty;
@@ -340,8 +346,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 					// On 308 the server's Range header gives the last byte it kept, and the stream
 					// seeks just past it, so the next chunk resumes there.
 					string[] part = responseRange.Split('-');
-					// int.Parse limits the resume offset to about 2 GB.
-					int changed = int.Parse(part[part.Length - 1]) + 1;
+					long changed = long.Parse(part[part.Length - 1]) + 1;
 
 					fileStream.Seek(changed, SeekOrigin.Begin);
 				}
