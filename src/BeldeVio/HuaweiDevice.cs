@@ -116,18 +116,18 @@ namespace BeldeVio
                     }
                     foreach (JsonObject item in fileList)
                     {
-                        string theMimeType = item.GetValue<string>(HuaweiUtility.s_sMimeType);
-                        string djName = item.GetValue<string>(HuaweiUtility.s_sFileName);
-                        bool djIsFolder = theMimeType.Equals(HuaweiUtility.s_sMimeType_Folder);
+                        string mimeType = item.GetValue<string>(HuaweiUtility.s_sMimeType);
+                        string fileName = item.GetValue<string>(HuaweiUtility.s_sFileName);
+                        bool isFolder = mimeType.Equals(HuaweiUtility.s_sMimeType_Folder);
 
-                        if (!node.SubNodes.ContainsKey(djName.ToLower())) {
-                            ScanCreate(node, djName, item, djIsFolder);
+                        if (!node.SubNodes.ContainsKey(fileName.ToLower())) {
+                            ScanCreate(node, fileName, item, isFolder);
                         }
                         // Recurses into folders that exist even if already known, so the whole
                         // tree is rescanned each time.
-                        if (node.SubNodes.ContainsKey(djName.ToLower()) && !node.SubNodes[djName.ToLower()].IsFile)
+                        if (node.SubNodes.ContainsKey(fileName.ToLower()) && !node.SubNodes[fileName.ToLower()].IsFile)
                         {
-                            ScanHuawei(node.SubNodes[djName.ToLower()] as DirectoryNode);
+                            ScanHuawei(node.SubNodes[fileName.ToLower()] as DirectoryNode);
                         }
                     }
 
@@ -200,22 +200,22 @@ namespace BeldeVio
                 else
                 {
                     var item = (JsonObject)entry.GetValue(HuaweiUtility.s_sFile);
-                    string djFileType = item.GetValue<string>(HuaweiUtility.s_sMimeType);
-                    string djFileName = item.GetValue<string>(HuaweiUtility.s_sFileName);
-                    string djFileId = item.GetValue<string>(HuaweiUtility.s_sId);
+                    string mimeType = item.GetValue<string>(HuaweiUtility.s_sMimeType);
+                    string fileName = item.GetValue<string>(HuaweiUtility.s_sFileName);
+                    string fileId = item.GetValue<string>(HuaweiUtility.s_sId);
                     
-                    bool djIsFolder = djFileType.Equals(HuaweiUtility.s_sMimeType_Folder);
+                    bool isFolder = mimeType.Equals(HuaweiUtility.s_sMimeType_Folder);
 
-                    string djParentID = GetParentFromEntry(item);
-                    if (djParentID == null)
+                    string parentId = GetParentFromEntry(item);
+                    if (parentId == null)
                     {
                         // Entries without a parent are treated as children of the root.
-                        djParentID = "root";
+                        parentId = "root";
                     }
 
-                    FileSystemNode node = GetNodeById(this.Tree, null, djFileId);
+                    FileSystemNode node = GetNodeById(this.Tree, null, fileId);
                     var nodeEntry = GetJsonObject(node);
-                    DirectoryNode par = GetNodeById(this.Tree, null, djParentID) as DirectoryNode;
+                    DirectoryNode par = GetNodeById(this.Tree, null, parentId) as DirectoryNode;
 
                     // Unknown ids are created under their parent unless already recycled; par may
                     // be null here and ScanCreate then swallows the error.
@@ -223,7 +223,7 @@ namespace BeldeVio
                     {
                         if (!item.ContainsName(HuaweiUtility.s_sRecycled) || !item.GetValue<bool>(HuaweiUtility.s_sRecycled))
                         {
-                            ScanCreate(par, djFileName, item, djIsFolder);
+                            ScanCreate(par, fileName, item, isFolder);
                         }
                         continue;
                     }
@@ -232,7 +232,7 @@ namespace BeldeVio
                         // If the recycled id matches a folder in the absolute tree, every child of
                         // the root is removed and reported deleted, and the root's remote entry is
                         // cleared.
-                        DirectoryNode dirSubNode = GetNodeById(AbsoluteTree, null, djFileId) as DirectoryNode;
+                        DirectoryNode dirSubNode = GetNodeById(AbsoluteTree, null, fileId) as DirectoryNode;
                         if (dirSubNode != null)
                         {
                             DirectoryNode rootNode = this.Tree.FindDirectory(null);
@@ -273,7 +273,7 @@ namespace BeldeVio
                             }
                             // A parent id different from the local parent's id means the item was
                             // moved.
-                            if (!djParentID.Equals(parEntry.GetValue<string>(HuaweiUtility.s_sId)))
+                            if (!parentId.Equals(parEntry.GetValue<string>(HuaweiUtility.s_sId)))
                             {
                                 ScanMove(node, par);
                             }
@@ -282,9 +282,9 @@ namespace BeldeVio
                         {
                             // A name that differs from the local node's name is treated as a
                             // rename, after any move.
-                            if (djFileId.Equals(nodeEntry.GetValue<string>(HuaweiUtility.s_sId)) && (!djFileName.Equals(node.Name)))
+                            if (fileId.Equals(nodeEntry.GetValue<string>(HuaweiUtility.s_sId)) && (!fileName.Equals(node.Name)))
                             {
-                                ScanReName(node, item, djIsFolder);
+                                ScanReName(node, item, isFolder);
                             }
                         }
                     }
@@ -480,9 +480,9 @@ namespace BeldeVio
                     }
                     foreach (JsonObject item in fileList)
                     {
-                        string djName = item.GetValue<string>(HuaweiUtility.s_sFileName);
-                        string djType = item.GetValue<string>(HuaweiUtility.s_sMimeType);
-                        if (djName.Equals(name) && djType.Equals(HuaweiUtility.s_sMimeType_Folder))
+                        string fileName = item.GetValue<string>(HuaweiUtility.s_sFileName);
+                        string mimeType = item.GetValue<string>(HuaweiUtility.s_sMimeType);
+                        if (fileName.Equals(name) && mimeType.Equals(HuaweiUtility.s_sMimeType_Folder))
                         {
                             return item;
                         }
@@ -656,10 +656,10 @@ namespace BeldeVio
                 string start;
                 if (node.Parent == null)
                 {
-                    string[] gu = node.Name.Split(this.PathSeparator);
+                    string[] folderNames = node.Name.Split(this.PathSeparator);
                     start = "root";
                     JsonObject tempEntry = null;
-                    foreach (string nodeName in gu)
+                    foreach (string nodeName in folderNames)
                     {
                         if (string.IsNullOrEmpty(nodeName))
                         {
@@ -694,11 +694,11 @@ namespace BeldeVio
                 
                 if (parentNode.SubNodes.ContainsKey(fileName.ToLower()))
                 {
-                    JsonObject tempfile = GetJsonObject(parentNode.SubNodes[fileName.ToLower()]);
-                    if (tempfile.ContainsName(HuaweiUtility.s_sId) && tempfile.ContainsName(HuaweiUtility.s_sEditedTime) &&
+                    JsonObject existingEntry = GetJsonObject(parentNode.SubNodes[fileName.ToLower()]);
+                    if (existingEntry.ContainsName(HuaweiUtility.s_sId) && existingEntry.ContainsName(HuaweiUtility.s_sEditedTime) &&
                         item.ContainsName(HuaweiUtility.s_sId) && item.ContainsName(HuaweiUtility.s_sEditedTime)&&
-                        (tempfile.GetValue<string>(HuaweiUtility.s_sId).Equals(item.GetValue<string>(HuaweiUtility.s_sId)))&&
-                        tempfile.GetValue<string>(HuaweiUtility.s_sEditedTime).Equals(item.GetValue<string>(HuaweiUtility.s_sEditedTime)))
+                        (existingEntry.GetValue<string>(HuaweiUtility.s_sId).Equals(item.GetValue<string>(HuaweiUtility.s_sId)))&&
+                        existingEntry.GetValue<string>(HuaweiUtility.s_sEditedTime).Equals(item.GetValue<string>(HuaweiUtility.s_sEditedTime)))
                     {
                         return;
                     }
