@@ -141,8 +141,8 @@ namespace BeldeVio
 
 			try
 			{
-				var reponse = Proxy.Api.FilesOperations.DownloadAsync(Data.GetValue<string>(HuaweiUtility.s_sId), Token);
-				m_curStream.Write(reponse, 0, reponse.Length);
+				var content = Proxy.Api.FilesOperations.DownloadAsync(Data.GetValue<string>(HuaweiUtility.s_sId), Token);
+				m_curStream.Write(content, 0, content.Length);
 				m_curStream.Seek(0, SeekOrigin.Begin);
 			}
 			catch (Exception e)

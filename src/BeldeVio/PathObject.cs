@@ -19,7 +19,7 @@ namespace BeldeVio
 		private void Initialize(string path)
 		{
 			// A path with no separator is taken as a bare name with an empty directory.
-			int idx = path.LastIndexOf(s_sperater);
+			int idx = path.LastIndexOf(s_sSeparator);
 			if (idx < 0)
 			{
 				m_dir = string.Empty;
@@ -52,7 +52,7 @@ namespace BeldeVio
 			{
 				// With an empty directory the full path starts with the separator, for example
 				// "/a.dwg".
-				return Directory + s_sperater + Name;
+				return Directory + s_sSeparator + Name;
 			}
 		}
 
@@ -60,6 +60,6 @@ namespace BeldeVio
 		private string m_dir;
 		private string m_name;
 
-		private static readonly string s_sperater = HuaweiUtility.s_sPathSeperator;
+		private static readonly string s_sSeparator = HuaweiUtility.s_sPathSeperator;
 	}
 }

@@ -18,7 +18,7 @@ namespace SybleDeviceConfiger
     [Serializable]
     public class DeviceConfigContract : IDeviceConfigContract, ISerializable,IRefreshTokenHandler
     {
-        private AccessGrant accesGrant;
+        private AccessGrant accessGrant;
         private AuthorizeTokenFile m_TokenHost;
         private AuthorizeTokenFile m_TokenClient;
         private Timer m_tokenTimer;
@@ -155,7 +155,7 @@ namespace SybleDeviceConfiger
 
         public AccessGrant AccessGrantInfo
         {
-            get { return accesGrant; }
+            get { return accessGrant; }
             set
             {
                 lock (m_grantLock)
@@ -163,7 +163,7 @@ namespace SybleDeviceConfiger
                     m_TokenHost.TokenValue = value.AccessToken;
                     m_TokenHost.TokenSecret = value.RefreshToken;
                     m_TokenHost.WriteTokenFile();
-                    accesGrant = value;
+                    accessGrant = value;
                 }
             }
         }

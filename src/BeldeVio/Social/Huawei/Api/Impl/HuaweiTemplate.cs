@@ -100,25 +100,25 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 		/// </summary>
 		private Uri BuildUri(string path, NameValueCollection parameters, OperationType opType)
 		{
-			System.Text.StringBuilder uriParser = new System.Text.StringBuilder();
+			StringBuilder uriBuilder = new StringBuilder();
 			if (path != null)
 			{
-				uriParser.Append(path);
+				uriBuilder.Append(path);
 			}
 			if (parameters != null)
 			{
-				uriParser.Append("?");
+				uriBuilder.Append("?");
 				foreach (string key in parameters)
 				{
-					uriParser.Append(key);
-					uriParser.Append("=");
-					uriParser.Append(parameters[key]);
-					uriParser.Append("&");
+					uriBuilder.Append(key);
+					uriBuilder.Append("=");
+					uriBuilder.Append(parameters[key]);
+					uriBuilder.Append("&");
 				}
 				// remove the last & character.
-				uriParser.Remove(uriParser.Length - 1, 1);
+				uriBuilder.Remove(uriBuilder.Length - 1, 1);
 			}
-			return new Uri( GetBaseAddress(opType) + uriParser.ToString() );
+			return new Uri( GetBaseAddress(opType) + uriBuilder.ToString() );
 		}
 
 		private static string GetBaseAddress(OperationType opType)
@@ -150,7 +150,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 		{
 			// Picks the base address from the operation type most recently set by a call on this
 			// instance.
-			switch (s_operationType)
+			switch (m_operationType)
 			{
 				case OperationType.Normal:
 					 restTemplate.BaseAddress = c_normalUriBase;
@@ -278,7 +278,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			requestHeader.Add(HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken);
 			requestHeader.Add(HuaweiUtility.s_sPreUploadLen, length.ToString());
 			HttpEntity requestEntity = new HttpEntity(jsonBody, requestHeader);
-			s_operationType = OperationType.Upload;
+			m_operationType = OperationType.Upload;
 
 			NameValueCollection parameters = new NameValueCollection();
 			parameters.Add(HuaweiUtility.s_sFields, "*");
@@ -287,7 +287,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			{
 				parameters.Add(HuaweiUtility.s_sAutoRename, autoRename);
 			}
-			var url = BuildUri(path, parameters, s_operationType);
+			var url = BuildUri(path, parameters, m_operationType);
 			var responseEntity = HuaweiExchange<JsonObject>(url, method, requestEntity,  cancelToken);
 			var locationInfo = responseEntity.Headers.GetSingleValue(HuaweiUtility.s_sUploadLocation);
 			return locationInfo;
@@ -311,7 +311,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			}
 
 			string uploadUrl = getUploadUrl(filename, fileStream.Length, parentId, overwrite, cancelToken);
-			s_operationType = OperationType.Upload;
+			m_operationType = OperationType.Upload;
 
 			while (stream.Position < stream.Length)
 			{
@@ -372,7 +372,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 				throw new ArgumentNullException();
 			}
 
-			s_operationType = OperationType.Normal;
+			m_operationType = OperationType.Normal;
 
 			HttpEntity requestEntity = new HttpEntity(new HttpHeaders()
 			{
@@ -381,7 +381,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 
 			// The "form=content" query asks for the file bytes instead of its metadata.
 			string path = HuaweiUtility.s_sPathSeperator + fileId + "?form=content";
-			var url = BuildUri(path, null, s_operationType);
+			var url = BuildUri(path, null, m_operationType);
 			var responseEntity = HuaweiExchange<byte[]>(url, HttpMethod.GET, requestEntity, cancelToken);
 			return responseEntity.Body;
 		}
@@ -392,7 +392,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			{
 				throw new ArgumentNullException();
 			}
-			s_operationType = OperationType.Normal;
+			m_operationType = OperationType.Normal;
 
 			NameValueCollection parameters = new NameValueCollection();
 			parameters.Add(HuaweiUtility.s_sFields, "*");
@@ -401,7 +401,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			httpHeaders.Add(HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken);
 
 			HttpEntity requestEntity = new HttpEntity(RequestBody, httpHeaders);
-			var url = BuildUri(null, parameters, s_operationType);
+			var url = BuildUri(null, parameters, m_operationType);
 			var responseEntity = HuaweiExchange<JsonObject>(url, HttpMethod.POST, requestEntity, cancelToken);
 			return responseEntity.Body;
 		}
@@ -418,7 +418,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			{
 				throw new ArgumentNullException();
 			}
-			s_operationType = OperationType.Normal;
+			m_operationType = OperationType.Normal;
 
 			NameValueCollection parameters = new NameValueCollection();
 			parameters.Add(HuaweiUtility.s_sFields, "*");
@@ -428,7 +428,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 				{ HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken}
 			});
 
-			var url = BuildUri(HuaweiUtility.s_sPathSeperator + fileId, parameters, s_operationType);
+			var url = BuildUri(HuaweiUtility.s_sPathSeperator + fileId, parameters, m_operationType);
 			var responseEntity = HuaweiExchange<JsonObject>(url, HttpMethod.GET, requestEntity, cancelToken);
 			return responseEntity.Body;
 		}
@@ -437,11 +437,11 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 		{
 			HttpEntity requestEntity = new HttpEntity();
 			requestEntity.Headers.Add(HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken);
-			s_operationType = OperationType.Changes;
+			m_operationType = OperationType.Changes;
 
 			NameValueCollection parameters = new NameValueCollection();
 			parameters.Add(HuaweiUtility.s_sFields, "*");
-			var url = BuildUri(HuaweiUtility.s_sPathSeperator + HuaweiUtility.s_sOpGetCursor, parameters, s_operationType);
+			var url = BuildUri(HuaweiUtility.s_sPathSeperator + HuaweiUtility.s_sOpGetCursor, parameters, m_operationType);
 			var responseEntity = HuaweiExchange<JsonObject>(url, HttpMethod.GET, requestEntity, cancelToken);
 			return responseEntity.Body;
 		}
@@ -450,12 +450,12 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 		{
 			HttpEntity requestEntity = new HttpEntity();
 			requestEntity.Headers.Add(HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken);
-			s_operationType = OperationType.Changes;
+			m_operationType = OperationType.Changes;
 
 			NameValueCollection parameters = new NameValueCollection();
 			parameters.Add(HuaweiUtility.s_sFields, "*");
 			parameters.Add(HuaweiUtility.s_sCursor, StartCursor);
-			var url = BuildUri(null, parameters, s_operationType);
+			var url = BuildUri(null, parameters, m_operationType);
 			var responseEntity = HuaweiExchange<JsonObject>(url, HttpMethod.GET, requestEntity, cancelToken);
 			return responseEntity.Body;
 		}
@@ -472,22 +472,22 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			{
 				throw new ArgumentNullException();
 			}
-			s_operationType = OperationType.Normal;
+			m_operationType = OperationType.Normal;
 
-			NameValueCollection paramters = new NameValueCollection();
-			paramters.Add(HuaweiUtility.s_sFields, "*");
+			NameValueCollection parameters = new NameValueCollection();
+			parameters.Add(HuaweiUtility.s_sFields, "*");
 			// Query selecting the children of the folder, in the form "'<id>'in parentFolder".
-			paramters.Add(HuaweiUtility.s_sQuery, "'" + parentId + "'in " + HuaweiUtility.s_sParentFolder);
+			parameters.Add(HuaweiUtility.s_sQuery, "'" + parentId + "'in " + HuaweiUtility.s_sParentFolder);
 			if (!string.IsNullOrEmpty(pageCursor))
 			{
-				paramters.Add(HuaweiUtility.s_sCursor, pageCursor);
+				parameters.Add(HuaweiUtility.s_sCursor, pageCursor);
 			}
 
 			HttpEntity requestEntity = new HttpEntity(new HttpHeaders()
 			{
 				{ HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken}
 			});
-			var url = BuildUri(null, paramters, s_operationType);
+			var url = BuildUri(null, parameters, m_operationType);
 			var responseEntity = HuaweiExchange<JsonObject>(url, HttpMethod.GET, requestEntity, cancelToken);
 			return responseEntity.Body;
 		}
@@ -498,13 +498,13 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			{
 				throw new ArgumentNullException();
 			}
-			s_operationType = OperationType.Normal;
+			m_operationType = OperationType.Normal;
 
 			HttpEntity requestEntity = new HttpEntity(new HttpHeaders()
 			{
 				{ HuaweiUtility.s_sAuthorization, HuaweiUtility.s_sBearer + AccessToken}
 			});
-			var url = BuildUri(HuaweiUtility.s_sPathSeperator + fileId, null, s_operationType);
+			var url = BuildUri(HuaweiUtility.s_sPathSeperator + fileId, null, m_operationType);
 			bool deleted = false;
 			var responseEntity = HuaweiExchange(url, HttpMethod.DELETE, requestEntity, cancelToken);
 			// Only 204 No Content counts as a successful delete.
@@ -528,7 +528,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 		/// <summary>
 		/// Per-instance state set by each call, so calls on one template must not run concurrently.
 		/// </summary>
-		private OperationType s_operationType;
+		private OperationType m_operationType;
 
 		private static readonly string c_strnormalUriBase = HuaweiUtility.s_sDriveHost + "/drive/v1/files";
 		private static readonly string c_struploadUriBase = HuaweiUtility.s_sDriveHost + "/upload/drive/v1/files";
