@@ -191,11 +191,10 @@ namespace BeldeVio
             while ((changes != null) && changeList.Count != 0);
             foreach (JsonObject entry in entireChanges)
             {
-                // Entries marked deleted are skipped; removal only comes through the recycled flag
-                // below.
                 if (entry.GetValue<bool>(HuaweiUtility.s_sDeleted))
                 {
-                    string.Format("RetrieveAllChanges,deleted:{0}", entry.GetValue<bool>(HuaweiUtility.s_sDeleted));
+                    // Entries marked deleted are skipped; removal only comes through the recycled
+                    // flag below.
                 }
                 else
                 {
@@ -242,7 +241,7 @@ namespace BeldeVio
                                 rootNode.RemoveSubNode(sitem.Name);
                                 if (sitem.IsFile)
                                 {
-                                    this.EventQueue.RecordEventFileDelete((sitem as ZwSybleCore.File.FileNode).FileObject);
+                                    this.EventQueue.RecordEventFileDelete((sitem as FileNode).FileObject);
                                 }
                                 else
                                 {
@@ -557,7 +556,7 @@ namespace BeldeVio
                 }
                 if (node.IsFile)
                 {
-                    return (((node as FileNode).FileObject) as HuaweiFile).Data;
+                    return ((node as FileNode).FileObject as HuaweiFile).Data;
                 }
                 return (node as DirectoryNode).DirectoryObject as JsonObject;
             }
@@ -675,7 +674,7 @@ namespace BeldeVio
                 {
                     GetNodeEntry(node.Parent);
                 }
-                start = ((node.Parent.DirectoryObject as JsonObject)).GetValue<string>(HuaweiUtility.s_sId);
+                start = (node.Parent.DirectoryObject as JsonObject).GetValue<string>(HuaweiUtility.s_sId);
                 node.DirectoryObject = OpenOrInsertDirectory(start, node.Name);
                 return node.DirectoryObject as JsonObject;
             }
@@ -721,13 +720,6 @@ namespace BeldeVio
                     parentNode.AddSubNode(node);
                     this.EventQueue.RecordEventFileCreate(hwfile);
                 }
-                else
-                {
-                    return;
-                }
-
-                string.Format("ScanCreate {0} add name:{1},path:{2},directory?:{3}",
-                    parentNode.Name, node.Name, this.GetNodePath(parentNode).Trim(this.PathSeparator), isFolder);
             }
             catch (Exception e)
             {
@@ -747,14 +739,13 @@ namespace BeldeVio
             string eventStr = this.GetNodePath(subNode).Trim(this.PathSeparator);
             if (subNode.IsFile)
             {
-                this.EventQueue.RecordEventFileDelete(TreeRemoveFile(((subNode as FileNode).FileObject)));
+                this.EventQueue.RecordEventFileDelete(TreeRemoveFile((subNode as FileNode).FileObject));
             }
             else
             {
                 this.Tree.DeleteDirectory(subNode as DirectoryNode);
                 this.EventQueue.RecordEventDirDelete(eventStr);
             }
-            string.Format("ScanDelete {0} isFile?:{1}", eventStr, subNode.IsFile);
         }
 
         /// <summary>
@@ -764,8 +755,6 @@ namespace BeldeVio
         /// </summary>
         private void ScanMove(FileSystemNode currentNode, DirectoryNode newParNode)
         {
-            string.Format("ScanMove current:{0},isFile:{1},new par:{2}",
-                currentNode.Name, currentNode.IsFile, newParNode.Name);
             JsonObject obj = GetJsonObject(currentNode);
             if (currentNode.IsFile)
             {
@@ -800,7 +789,7 @@ namespace BeldeVio
                 DirectoryNode oldParent = node.Parent;
                 if (node.IsFile)
                 {
-                    IFile oldFile = ((node as FileNode).FileObject as HuaweiFile);
+                    IFile oldFile = (node as FileNode).FileObject;
                     HuaweiFile newFile = new HuaweiFile(this, newName, this.GetNodePath(oldParent).Trim(this.PathSeparator));
                     // A name change only in letter case is ignored.
                     if (oldFile.RelativePathWithName.Equals(newFile.RelativePathWithName, StringComparison.InvariantCultureIgnoreCase))
@@ -824,13 +813,11 @@ namespace BeldeVio
                     this.EventQueue.RecordEventDirDelete(oldPath);
                     foreach (FileSystemNode item2 in (node as DirectoryNode).GetSubNodes())
                     {
-                        ScanReName(item2, GetJsonObject(item2), !(item2.IsFile));
+                        ScanReName(item2, GetJsonObject(item2), !item2.IsFile);
                     }
                     string newPath = this.GetNodePath(oldParent.GetSubNode(newName));
                     this.EventQueue.RecordEventDirModify(oldPath, newPath);
                 }
-
-                string.Format("ScanReName {0} path:{1}", newName, this.GetNodePath(node).Trim(this.PathSeparator));
             }
             catch (Exception e)
             {

@@ -350,7 +350,7 @@ namespace SybleDeviceConfiger
                 {
                     return false;//取消登录时state会被清空
                 }
-                string authorizeCode = System.Net.WebUtility.UrlDecode(auth.AuthorizeCode); ;
+                string authorizeCode = System.Net.WebUtility.UrlDecode(auth.AuthorizeCode);
                 //我们用authorizecode通过oauth去换取accessGrant
                 AccessGrant accessGrantInfo = Provider.OAuthOperations.ExchangeForAccessAsync(authorizeCode, s_redirectUrl, null).Result;
                 if (accessGrantInfo == null)

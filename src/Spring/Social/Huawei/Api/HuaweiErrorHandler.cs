@@ -18,7 +18,6 @@ namespace Spring.Social.Huawei.Api {
         }
         public IRefreshTokenHandler TokenExpiredHandle { get; set; }
         public override void HandleError(Uri requestUri, HttpMethod requestMethod, IClientHttpResponse response) {
-            string info = string.Format("Handling Error:{0}", (int)response.StatusCode);
             switch (response.StatusCode) {
                 // A 404 returns silently, so the caller gets an empty or null body instead of an
                 // exception.

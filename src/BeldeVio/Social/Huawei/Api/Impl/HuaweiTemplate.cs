@@ -336,10 +336,9 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 				fileStream.Read(content, 0, content.Length);
 				requestHeader.Add(HuaweiUtility.s_sUploadLen, content.Length.ToString());
 				HttpEntity requestEntity = new HttpEntity(content, requestHeader);
-				HttpResponseMessage<JsonObject> responseEntity = null;
-				responseEntity = HuaweiExchange<JsonObject>(new Uri(uploadUrl), HttpMethod.PUT, requestEntity, cancelToken);
+				HttpResponseMessage<JsonObject> responseEntity = HuaweiExchange<JsonObject>(new Uri(uploadUrl), HttpMethod.PUT, requestEntity, cancelToken);
 
-				if (HuaweiUtility.s_HTTPNotFinished == (int)(responseEntity.StatusCode))
+				if (HuaweiUtility.s_HTTPNotFinished == (int)responseEntity.StatusCode)
 				{
 					// upload continue
 					string responseRange = responseEntity.Headers.GetSingleValue("Range");
@@ -508,7 +507,7 @@ namespace BeldeVio.Social.Huawei.Api.Impl
 			bool deleted = false;
 			var responseEntity = HuaweiExchange(url, HttpMethod.DELETE, requestEntity, cancelToken);
 			// Only 204 No Content counts as a successful delete.
-			if (204 == (ushort)responseEntity.StatusCode)
+			if (HttpStatusCode.NoContent == responseEntity.StatusCode)
 			{
 				deleted = true;
 			}
